@@ -48,9 +48,6 @@ namespace Dalmemex.Tools.Net
 
         public UdpBroadcast()
 		{
-            // Resets the shared search port, so creating a server object between setting and using
-            // it clears that port.
-            _SearchPort = 0;
         }
 
         /// <summary>
