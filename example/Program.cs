@@ -15,30 +15,21 @@ namespace Dalmemex.Tools.Net
                 }
                 return 0;
             }
-            if (args.Length >= 3 && args.Length <= 4 && args[0] == "serve" && int.TryParse(args[1], out iPort))
+            if ((args.Length == 3 || (args.Length == 4 && args[3] == "local")) && args[0] == "serve" && int.TryParse(args[1], out iPort))
             {
                 if (args.Length == 3)
                 {
                     UdpBroadcast.StartServer(iPort, args[2]);
                 }
-                else if (args[3] == "local")
-                {
-                    UdpBroadcast.StartServer(iPort, args[2], true);
-                }
                 else
                 {
-                    return Usage();
+                    UdpBroadcast.StartServer(iPort, args[2], true);
                 }
                 // Serves until Enter is pressed.
                 Console.ReadLine();
                 UdpBroadcast.StopServer();
                 return 0;
             }
-            return Usage();
-        }
-
-        static int Usage()
-        {
             Console.Error.WriteLine("Usage: Example.exe serve PORT NAME [local] | Example.exe find PORT");
             return 1;
         }
