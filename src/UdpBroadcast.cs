@@ -65,13 +65,14 @@ namespace Dalmemex.Tools.Net
         {
             ArrayList myResult = new ArrayList();
             _SearchResult = new string[0];
+            Socket os = null;
 
             try
             {
 
                 IPEndPoint iep1 = new IPEndPoint(IPAddress.Broadcast, _SearchPort);
 
-                Socket os = new Socket(iep1.Address.AddressFamily, SocketType.Dgram, ProtocolType.Udp);
+                os = new Socket(iep1.Address.AddressFamily, SocketType.Dgram, ProtocolType.Udp);
                 os.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.Broadcast, 1);
 
                 byte[] sbs = Encoding.ASCII.GetBytes("SearchServer");
@@ -109,6 +110,13 @@ namespace Dalmemex.Tools.Net
             catch (Exception)
             {
                
+            }
+            finally
+            {
+                if (os != null)
+                {
+                    os.Close();
+                }
             }
 
             // When nothing replied or the socket failed, the result stays an empty array, never
@@ -237,6 +245,7 @@ namespace Dalmemex.Tools.Net
                         Debug.AddText("Error: UdpSerach.RunListner: " + e.Message);
                     }
                 }
+                os.Close();
             }
             catch (Exception e)
             {

@@ -71,6 +71,12 @@ namespace Dalmemex.Tools.Net
             StartServer(47104, "Delta", false);
             UdpBroadcast.StopServer();
             Assert.Empty(UdpBroadcast.FindServer(47104));
+            // The stopped listener has released its port.
+            using (Socket os = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp))
+            {
+                os.ExclusiveAddressUse = true;
+                os.Bind(new IPEndPoint(IPAddress.Any, 47104));
+            }
         }
 
         [Fact]
