@@ -98,7 +98,7 @@ namespace Dalmemex.Tools.Net
                     catch (SocketException eSock)
                     {
                         // if not a timeout then there is a problem
-                        if (eSock.ErrorCode != 10060)
+                        if (eSock.SocketErrorCode != SocketError.TimedOut)
                         {
                             throw new Exception("UpdSeach.FindServer" + eSock.Message, eSock.InnerException);
                         }
