@@ -167,7 +167,7 @@ namespace Dalmemex.Tools.Net
         {
             IPHostEntry IPH_Hostdata = null;
             byte[] data = new byte[256];
-            bool bRemoteClient = true;
+            bool bLocalClient = true;
 
             try
             {
@@ -206,7 +206,7 @@ namespace Dalmemex.Tools.Net
                             os.EndReceiveFrom(_AsyResult, ref ep);
                             if (_OnlyLocalClient)
                             {
-                                bRemoteClient = false;
+                                bLocalClient = false;
 
                                 IPEndPoint ClientIP;
                                 ClientIP = (IPEndPoint)ep;
@@ -218,11 +218,11 @@ namespace Dalmemex.Tools.Net
                                 {
                                     if (ClientIP.Address.ToString() == IPH_Hostdata.AddressList[i].ToString())
                                     {
-                                        bRemoteClient = true;
+                                        bLocalClient = true;
                                         break;
                                     }
                                 }
-                                if (bRemoteClient)
+                                if (bLocalClient)
                                 {
                                     os.SendTo(Encoding.ASCII.GetBytes(_ServerName), ep);
                                 }
